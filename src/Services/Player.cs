@@ -17,7 +17,7 @@ public class Player
     private readonly AiService _ai;
 
     public event EventHandler<StepResult>? StepCompleted;
-    public event EventHandler<(int Index, int Total, TestStep Step)>? Progress;
+    public event EventHandler<(int index, int total, TestStep step)>? Progress;
 
     public Player(ProjectStore store, AiService ai)
     {
@@ -500,9 +500,9 @@ public class Player
             return;
         }
 
-        // markDiffs produces DiffImage. It is disposed on both branches below; on failure it is
+        // createDiffImage produces DiffImage. It is disposed on both branches below; on failure it is
         // saved first.
-        var cmp = ImageMatcher.CompareRegion(baseline, actual, markDiffs: true);
+        var cmp = ImageMatcher.CompareRegion(baseline, actual, createDiffImage: true);
         result.ScreenshotPath = SaveShot(runDir, step, actual);
         result.BaselinePath = _store.AssetPath(project.Name, step.BaselineImage);
 

@@ -381,7 +381,7 @@ public sealed class MainViewModel : ObservableObject
 
         // The monitor is also handed to the player during playback. Its entries come from a
         // background source and are added on the UI thread.
-        _diagnosticsMonitor = new DiagnosticsMonitor(pid, CurrentProject, watchExceptions: true, enableDebuggerAttach: EnableDebuggerAttach);
+        _diagnosticsMonitor = new DiagnosticsMonitor(pid, CurrentProject, enableDotNetExceptions: true, enableDebuggerAttach: EnableDebuggerAttach);
         _diagnosticsMonitor.EntryCaptured += (_, entry) => RunOnUi(() => AddDiagnostic(entry));
     }
 

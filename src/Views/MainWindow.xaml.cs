@@ -32,7 +32,7 @@ public partial class MainWindow : Window
                 "Der 14-tägige Testzeitraum ist abgelaufen. GUI Test Studio läuft im " +
                 "eingeschränkten Modus weiter (Projekte ansehen/bearbeiten, Berichte, Einstellungen) – " +
                 "Aufnahme und Wiedergabe sind gesperrt, bis eine Lizenz erworben wurde.",
-                isError: true);
+                true);
         }
 
         _vm.HideMainWindow = () => Hide();
