@@ -1,0 +1,28 @@
+using System.Runtime.CompilerServices;
+
+namespace GuiTestStudio.Tests;
+
+/// <summary>
+/// Points the user's folders (app data, documents) at a temp folder before any test runs, so
+/// settings, projects and the trial start of the tests never touch the real ones.
+/// </summary>
+internal static class TestEnvironment
+{
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "GuiTestStudio.Tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Directory.CreateDirectory(Home);
+        Environment.SetEnvironmentVariable("HOME", Home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+    }
+
+    /// <summary>A new empty folder below the test home.</summary>
+    public static string NewTempDir()
+    {
+        string dir = Path.Combine(Home, Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+}
