@@ -13,9 +13,10 @@ internal static class TestEnvironment
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Home);
+        // GetFolderPath gives an empty path for a folder that doesn't exist, so both are made here.
+        string config = Directory.CreateDirectory(Path.Combine(Home, ".config")).FullName;
         Environment.SetEnvironmentVariable("HOME", Home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
     }
 
     /// <summary>A new empty folder below the test home.</summary>
