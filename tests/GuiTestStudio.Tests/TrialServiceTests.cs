@@ -10,6 +10,7 @@ public class TrialServiceTests
     [Fact]
     public void FirstStart_Gives14Days_NotRestricted()
     {
+        Directory.CreateDirectory(Path.GetDirectoryName(TrialService.FirstStartFile)!);
         File.Delete(TrialService.FirstStartFile);
 
         var trial = new TrialService();
