@@ -14,11 +14,21 @@ public static class ScreenCapture
         width = Math.Max(1, width);
         height = Math.Max(1, height);
         var bmp = new Bitmap(width, height, PixelFormat.Format24bppRgb);
-        using var g = Graphics.FromImage(bmp);
-        // Copies from absolute desktop coordinates, so pixels of any window overlapping the area
-        // are captured too, not only the target window.
-        g.CopyFromScreen(x, y, 0, 0, new System.Drawing.Size(width, height), CopyPixelOperation.SourceCopy);
-        return bmp;
+        try
+        {
+            using var g = Graphics.FromImage(bmp);
+            // Copies from absolute desktop coordinates, so pixels of any window overlapping the area
+            // are captured too, not only the target window.
+            g.CopyFromScreen(x, y, 0, 0, new System.Drawing.Size(width, height), CopyPixelOperation.SourceCopy);
+            return bmp;
+        }
+        catch
+        {
+            // The screen cannot be copied, e.g. while the workstation is locked: the bitmap is
+            // released before the error goes on to the caller.
+            bmp.Dispose();
+            throw;
+        }
     }
 
     /// <summary>Bildschirmbereich des kompletten Zielfensters aufnehmen.</summary>

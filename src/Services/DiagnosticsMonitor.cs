@@ -288,8 +288,11 @@ public sealed class DiagnosticsMonitor : IDisposable
                 using (session)
                 {
                     // Published before Process() blocks so Dispose can stop the session from
-                    // another thread and end the loop.
-                    _etwSession = session;
+                    // another thread and end the loop. A Dispose that ran before this line did not
+                    // see the session, so it is stopped here instead.
+                    Interlocked.Exchange(ref _etwSession, session);
+                    if (_disposed)
+                        return;
                     // „Exceptions“ steckt im .NET-CLR-Provider am Keyword 0x8000.
                     session.EnableProvider(ClrTraceEventParser.ProviderGuid,
                         Microsoft.Diagnostics.Tracing.TraceEventLevel.Informational,

@@ -30,8 +30,8 @@ public sealed class FocusedControlTracker
             if (windowElement == null || focused == null)
                 return null;
 
-            // Equality compares AutomationId, Name and ControlType, not identity, so moving
-            // between two fields that match on all three is not reported.
+            // Equality compares the UIA runtime ids, so two fields that match on AutomationId, Name
+            // and ControlType still count as different controls.
             if (AreEqual(focused, _lastFocused) || !IsDescendant(windowElement, focused))
                 return null;
 
@@ -113,8 +113,8 @@ public sealed class FocusedControlTracker
         var current = walker.GetParent(child);
         while (current != null)
         {
-            // Ancestors are matched by the same three properties, so an unrelated element with
-            // matching values can also count as the root.
+            // Ancestors are matched by runtime id, so the same window of another instance of the
+            // application does not count as the root.
             if (AreEqual(current, root))
                 return true;
             current = walker.GetParent(current);
@@ -130,9 +130,7 @@ public sealed class FocusedControlTracker
             return false;
         try
         {
-            return a.Current.AutomationId == b.Current.AutomationId
-                && a.Current.Name == b.Current.Name
-                && a.Current.ControlType == b.Current.ControlType;
+            return Automation.Compare(a, b);
         }
         catch
         {

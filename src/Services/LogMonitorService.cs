@@ -94,6 +94,9 @@ public static class LogMonitorService
                 // closes it.
                 using var reader = new StreamReader(stream, System.Text.Encoding.UTF8, true, 4096, leaveOpen: true);
                 newText = reader.ReadToEnd();
+                // Text appended while reading is already in newText, so the offset is where the
+                // read ended, not the length taken before it.
+                currentLength = stream.Position;
             }
             catch { continue; }
             session.FileLengths[file] = currentLength;

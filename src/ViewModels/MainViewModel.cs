@@ -424,7 +424,7 @@ public sealed class MainViewModel : ObservableObject
         {
             SelectedWindow = null;
             RunLog.Clear();
-            Diagnostics.Clear();
+            ClearDiagnostics();
             ProgressValue = 0;
             StatusText = "Bereit.";
             RestartMetricsSampling();
@@ -450,10 +450,11 @@ public sealed class MainViewModel : ObservableObject
         }
 
         // The restarts run again here because the SelectedWindow setter only restarts when the
-        // window changes. With an unchanged window, the monitors would otherwise still reflect the
-        // old or missing project.
+        // window changes. With an unchanged window, the monitors and the overlay would otherwise
+        // still reflect the old or missing project.
         RestartMetricsSampling();
         RestartDiagnostics();
+        RestartMetricsOverlay();
         StatusText = $"Projekt „{name}“ geladen ({project.TestCases.Count} Testfälle).";
     }
 

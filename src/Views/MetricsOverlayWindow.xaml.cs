@@ -55,8 +55,9 @@ public partial class MetricsOverlayWindow : Window
 
     private void Tick()
     {
-        // The high bit of GetKeyState means the key is down at the moment it is polled.
-        bool ctrlDown = (NativeMethods.GetKeyState(VK_CONTROL) & 0x8000) != 0;
+        // The high bit of GetAsyncKeyState means the key is down at the moment it is polled, also
+        // while another application has focus and the overlay gets no key messages.
+        bool ctrlDown = (NativeMethods.GetAsyncKeyState(VK_CONTROL) & 0x8000) != 0;
         // Window styles are touched only on a change of Ctrl state, not on every 100 ms tick.
         if (ctrlDown != _pinned)
         {
@@ -70,7 +71,7 @@ public partial class MetricsOverlayWindow : Window
         }
 
         // Alt hides the overlay while held.
-        bool altDown = (NativeMethods.GetKeyState(VK_MENU) & 0x8000) != 0;
+        bool altDown = (NativeMethods.GetAsyncKeyState(VK_MENU) & 0x8000) != 0;
         // Opacity is used rather than Hide so the window and its styles stay in place.
         Opacity = altDown ? 0 : 1;
     }

@@ -21,7 +21,7 @@ public partial class RecordingBarWindow : Window
             // The bar is centred horizontally and sits 12 DIPs above the bottom of the work area.
             // ActualWidth and ActualHeight are only known after layout, which is why this runs in
             // Loaded rather than in the constructor.
-            Left = (SystemParameters.WorkArea.Width - ActualWidth) / 2;
+            Left = SystemParameters.WorkArea.Left + (SystemParameters.WorkArea.Width - ActualWidth) / 2;
             Top = SystemParameters.WorkArea.Bottom - ActualHeight - 12;
         };
         MouseLeftButtonDown += (_, _) =>
