@@ -32,10 +32,10 @@ public static class ImageMatcher
                 for (int x = 0; x < b.Width; x++)
                 {
                     int p = row + x * 3;
-                    int r = src[p], g = src[p + 1], bl = src[p + 2];
+                    int blue = src[p], green = src[p + 1], red = src[p + 2];
                     // Weights sum to 256, so the shift by 8 keeps the result in 0..255; e.g. white
                     // (255,255,255) gives 255*256 >> 8 = 255.
-                    gray[grayRow + x] = (byte)((r * 29 + g * 150 + bl * 77) >> 8);
+                    gray[grayRow + x] = (byte)((blue * 29 + green * 150 + red * 77) >> 8);
                 }
             }
             return (gray, b.Width, b.Height);
