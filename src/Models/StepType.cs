@@ -1,14 +1,14 @@
 namespace GuiTestStudio.Models;
 
 /// <summary>Art der Automationsschritte (Benutzereingabe + Verifikation).</summary>
+/// <remarks>
+/// Values are stored by position, so new members must go at the end to keep existing projects
+/// and results readable.
+/// </remarks>
 public enum StepType
 {
     // Benutzereingaben
     MouseClick,
-    /// <summary>
-    /// Values are stored by position, so new members must go at the end to keep existing projects
-    /// and results readable.
-    /// </summary>
     MouseDoubleClick,
     MouseRightClick,
     MouseDrag,

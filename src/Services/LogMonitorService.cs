@@ -16,13 +16,13 @@ public sealed class LogFindingInfo
 /// <summary>State of one incremental log watch (offsets per file, compiled pattern).</summary>
 public sealed class LogWatchSession
 {
-    /// <summary>
-    /// Per-file byte offsets already read; keys compare case-insensitively to match Windows paths.
-    /// </summary>
     internal string Directory = string.Empty;
     internal string[] Patterns = Array.Empty<string>();
     internal bool Recursive;
     internal int TargetProcessId;
+    /// <summary>
+    /// Per-file byte offsets already read; keys compare case-insensitively to match Windows paths.
+    /// </summary>
     internal readonly Dictionary<string, long> FileLengths = new(StringComparer.OrdinalIgnoreCase);
     internal Regex ErrorPattern = null!;
 }
