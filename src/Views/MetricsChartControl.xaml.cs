@@ -1,4 +1,5 @@
 using System;
+using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Windows;
@@ -23,16 +24,16 @@ public partial class MetricsChartControl : UserControl
         new SolidColorBrush(Color.FromArgb(0x1E, 0xFF, 0xFF, 0xFF)));
 
     public static readonly DependencyProperty SamplesProperty =
-        DependencyProperty.Register(nameof(Samples), typeof(System.Collections.ObjectModel.ObservableCollection<ProcessMetricSample>),
+        DependencyProperty.Register(nameof(Samples), typeof(ObservableCollection<ProcessMetricSample>),
             typeof(MetricsChartControl), new PropertyMetadata(null, OnSamplesChanged));
 
     /// <summary>
     /// The samples to plot. The chart only subscribes to <c>CollectionChanged</c>. It never
     /// mutates the collection, and it unsubscribes when the reference changes.
     /// </summary>
-    public System.Collections.ObjectModel.ObservableCollection<ProcessMetricSample>? Samples
+    public ObservableCollection<ProcessMetricSample>? Samples
     {
-        get => (System.Collections.ObjectModel.ObservableCollection<ProcessMetricSample>?)GetValue(SamplesProperty);
+        get => (ObservableCollection<ProcessMetricSample>?)GetValue(SamplesProperty);
         set => SetValue(SamplesProperty, value);
     }
 
@@ -178,11 +179,10 @@ public partial class MetricsChartControl : UserControl
     /// <param name="fixedMax">Null auto-scales the Y axis to the samples' peak
     /// (RAM and sub-process count); a value pins the axis (CPU at 100). Every series shares
     /// the same left edge (oldest sample) and right edge (newest sample).</param>
-    private static void UpdateSeries(Series series, System.Collections.ObjectModel.ObservableCollection<ProcessMetricSample> samples,
+    private static void UpdateSeries(Series series, ObservableCollection<ProcessMetricSample> samples,
         Func<ProcessMetricSample, double> select, double fixedMin, double? fixedMax, double width, double height)
     {
         var values = samples.Select(select).ToArray();
-        double min = fixedMin;
         // Auto-scaled axes get 15% headroom above the peak and a floor of 1, so a flat series of
         // zeros still divides by a non-zero range. A peak of 200 MB gives a max of 230.
         double max = fixedMax ?? Math.Max(values.Max() * 1.15, 1);
@@ -193,7 +193,7 @@ public partial class MetricsChartControl : UserControl
             // With two or more samples the oldest lands at x = 0 and the newest at the right edge;
             // 5 samples on a 400-wide canvas sit at 0, 100, 200, 300, 400.
             double x = values.Length == 1 ? 0 : width * i / (values.Length - 1);
-            double fraction = max > min ? (values[i] - min) / (max - min) : 0;
+            double fraction = max > fixedMin ? (values[i] - fixedMin) / (max - fixedMin) : 0;
             // WPF's Y axis grows downward, so the fraction is flipped; values outside the range
             // are clamped to the top or bottom edge.
             double y = height - (Math.Clamp(fraction, 0, 1) * height);
@@ -205,7 +205,6 @@ public partial class MetricsChartControl : UserControl
 
         // The fill polygon closes the line down to the bottom-right and bottom-left corners, so
         // the gradient sits under the curve.
-        var fillPoints = new PointCollection(linePoints) { new Point(width, height), new Point(0, height) };
-        series.Fill.Points = fillPoints;
+        series.Fill.Points = new PointCollection(linePoints) { new Point(width, height), new Point(0, height) };
     }
 }
