@@ -244,7 +244,7 @@ public class Player
             yield return new StepResult
             {
                 Timestamp = f.When,
-                StepName = "Log: " + System.IO.Path.GetFileName(f.FilePath),
+                StepName = "Log: " + Path.GetFileName(f.FilePath),
                 StepType = StepType.LogEvent,
                 State = blocks ? StepState.Failed : StepState.Info,
                 Message = "Erkannt " + context + ":\n" + findingMessage,
