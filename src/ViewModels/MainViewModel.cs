@@ -211,7 +211,7 @@ public sealed class MainViewModel : ObservableObject
     }
 
     // --- Callbacks für Dialoge (vom MainWindow gesetzt) -----------------------
-    public Func<string, string, string>? PromptText;
+    public Func<string, string, string?>? PromptText;
     public Func<nint, Rectangle?>? SelectRegion;
     public Action<string, bool>? Notify; // (message, isError)
     public Action? HideMainWindow;
