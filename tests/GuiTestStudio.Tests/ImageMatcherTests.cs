@@ -51,6 +51,7 @@ public class ImageMatcherTests
         using (var g = Graphics.FromImage(painted)) g.FillRectangle(Brushes.Black, 0, 0, 10, 10);
         var cmp = ImageMatcher.CompareRegion(white, painted);
         Assert.Equal(2.0, cmp.DiffPercent, 6);
+        Assert.NotNull(cmp.DiffImage);
         Assert.Equal(Color.FromArgb(230, 40, 40).ToArgb(), cmp.DiffImage.GetPixel(5, 5).ToArgb());
         Assert.NotEqual(cmp.DiffImage.GetPixel(50, 30).ToArgb(), cmp.DiffImage.GetPixel(5, 5).ToArgb());
 
